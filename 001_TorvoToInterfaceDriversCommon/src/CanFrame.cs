@@ -43,6 +43,11 @@ namespace TorvoTo.InterfaceDrivers.Common
             Data = data;
         }
 
+        public CanFrame(int id, byte[] data)
+            : this(id, data, 0, 0)
+        {
+        }
+
         public override string ToString()
         {
             // Shows the frame length from Data.Length. A null Data throws here.

@@ -326,7 +326,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 }
                 catch (ThreadStateException exception)
                 {
-                    throw new KvaserException("Bad Thread state: ", null);
+                    throw new KvaserException("Bad Thread state: ", exception);
 
                 }
                 // Connect runs StartListener, then blocks until the listener has opened its own

@@ -20,7 +20,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 string mes;
                 // Looks up the text for InnerCode each time it is read; an unset code uses the
                 // enum default.
-                Canlib.canGetErrorText(this.InnerCode, out mes);
+                Canlib.canGetErrorText((Canlib.canStatus)this.InnerCode, out mes);
                 return mes;
             }
         }
@@ -46,12 +46,12 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
             catch (Exception e) { LoggerException = e; }
         }
 
-        public KvaserException(string message, InterfaceError innerCode, KvaserCanInterface canInterface = null, Exception inner = null) : base(message, inner)
+        public KvaserException(string message, Canlib.canStatus innerCode, KvaserCanInterface canInterface = null, Exception inner = null) : base(message, inner)
         {
             try
             {
                 // InnerCode must be set before logging, because InnerMessage reads it.
-                InnerCode = innerCode;
+                InnerCode = (InterfaceError)innerCode;
                 Logger.Error("KvaserException thrown, Message: '{0}', InnerMessage: '{1}', InnerCode: '{2}', {3}", new object[] { message, InnerMessage, innerCode, canInterface == null ? string.Empty : string.Format("Channel: '{0}'", canInterface.ToString()) });
             }
             catch (Exception e) { LoggerException = e; }
