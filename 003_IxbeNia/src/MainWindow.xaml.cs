@@ -9,6 +9,7 @@ using System.IO.Ports;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using BaudRate = IxbeNia.Ports.BaudRate;
 
 namespace IxbeNia
 {
@@ -125,11 +126,11 @@ namespace IxbeNia
             Type t = port.SelectedValue.GetType();
             if (t == typeof(KeyValuePair<string, SerialPort>))
             {
-                baudRate_ComboBox.ItemsSource = GetValues<BaudRate>(typeof(SerialPortBaudRateDescription));
+                baudRate_ComboBox.ItemsSource = GetValues<BaudRate>(typeof(Resources.RS232));
             }
             else if(t == typeof(KeyValuePair<string, KvaserCanInterface>))
             {
-                baudRate_ComboBox.ItemsSource = GetValues<BaudRate>(typeof(CanBaudRateDescription));
+                baudRate_ComboBox.ItemsSource = GetValues<BaudRate>(typeof(Resources.CAN));
             }
             else
             {

@@ -15,6 +15,7 @@ using TorvoTo.InterfaceDrivers.Kvaser;
 using Microsoft.Win32;
 using IxbeNia.Ports;
 using IxbeNia.Properties;
+using BaudRate = IxbeNia.Ports.BaudRate;
 
 namespace IxbeNia.Models
 {

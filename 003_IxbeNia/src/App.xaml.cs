@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace IxbeNia
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace IxbeNia.Ports
+{
+    public delegate void ConnectedChangedDelegate(bool connected);
+}
