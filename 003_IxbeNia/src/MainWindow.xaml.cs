@@ -22,6 +22,7 @@ namespace IxbeNia
         public MainWindow()
         {
             InitializeComponent();
+            DataContext = new Models.ViewModel();
             portBaud_ComboBox.ItemsSource = GetValues<ComPortBaud>();
             portBaud_ComboBox.SelectedIndex = 0;
         }
@@ -31,6 +32,7 @@ namespace IxbeNia
             // The combo's SelectedValuePath is "Value", so SelectedValue is the enum member rather
             // than the KeyValuePair.
             ComPortBaud cpb = (ComPortBaud)(o as ComboBox).SelectedValue;
+            ((Models.ViewModel)DataContext).PortType = cpb;
             switch (cpb)
             {
                 case ComPortBaud.RS232:
@@ -126,10 +128,12 @@ namespace IxbeNia
             Type t = port.SelectedValue.GetType();
             if (t == typeof(KeyValuePair<string, SerialPort>))
             {
+                ((Models.ViewModel)DataContext).Port.Port = ((KeyValuePair<string, SerialPort>)port.SelectedValue).Value;
                 baudRate_ComboBox.ItemsSource = GetValues<BaudRate>(typeof(Resources.RS232));
             }
             else if(t == typeof(KeyValuePair<string, KvaserCanInterface>))
             {
+                ((Models.ViewModel)DataContext).Port.Port = ((KeyValuePair<string, KvaserCanInterface>)port.SelectedValue).Value;
                 baudRate_ComboBox.ItemsSource = GetValues<BaudRate>(typeof(Resources.CAN));
             }
             else
@@ -156,7 +160,7 @@ namespace IxbeNia
             switch ((string)(o as Button).Content)
             {
                 case "Upload Firmware":
-
+                    ((Models.ViewModel)DataContext).UploadFirmwareCmd.Execute(null);
                     break;
                 default:
 

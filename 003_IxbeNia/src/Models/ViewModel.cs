@@ -30,7 +30,7 @@ namespace IxbeNia.Models
         private MSF msf;
         private DeviceInfo deviceInfo;
         private SynchronizationContext syncContext;
-        private bool deviceConnected, variantCheck = true;
+        private bool deviceConnected, variantCheck = true, hwVersionCheck = true;
         private bool bootloaderEntryType = true;
 
         public bool VariantCheck
@@ -39,14 +39,10 @@ namespace IxbeNia.Models
             set { variantCheck = value; OnPropertyChanged(nameof(VariantCheck)); }
         }
 
-        /// <summary>
-        /// Reads and writes the same field as VariantCheck, so changing either one changes both
-        /// checks.
-        /// </summary>
         public bool HwVersionCheck
         {
-            get => variantCheck;
-            set { variantCheck = value; OnPropertyChanged(nameof(HwVersionCheck)); }
+            get => hwVersionCheck;
+            set { hwVersionCheck = value; OnPropertyChanged(nameof(HwVersionCheck)); }
         }
 
         public bool BootloaderVersion
@@ -119,8 +115,7 @@ namespace IxbeNia.Models
 
         /// <summary>
         /// Built anew on every read, so each binding refresh enumerates the system again. For RS232
-        /// each entry carries a SerialPort at 115200 baud; the CAN branch collects interfaces into
-        /// its own list, which is not returned.
+        /// each entry carries a SerialPort at 115200 baud, for CAN a KvaserCanInterface.
         /// </summary>
         public ObservableCollection<KeyValuePair<string, object>> Ports
         {
@@ -138,10 +133,9 @@ namespace IxbeNia.Models
                         break;
                     case ComPortBaud.CAN:
                         var cc = new KvaserInterfaceFactory();
-                        List<KeyValuePair<string, object>> hwlist = new List<KeyValuePair<string, object>>();
                         foreach (IInterface ifs in cc.GetInterfaces())
                         {
-                            hwlist.Add(new KeyValuePair<string, object>(ifs.Name, (KvaserCanInterface)ifs));
+                            ports.Add(new KeyValuePair<string, object>(ifs.Name, (KvaserCanInterface)ifs));
                         }
                         break;
                 }
@@ -244,8 +238,8 @@ namespace IxbeNia.Models
                     using (StreamReader sr = new StreamReader(openFileDialog.FileName))
                     {
                         // FilterIndex is 1 by default even when the dialog was not shown, so a
-                        // path passed in is always read as .msf.
-                        if (openFileDialog.FilterIndex == 1 || Path.GetExtension(openFileDialog.FileName) == ".msf")
+                        // path passed in is told by its extension alone.
+                        if ((path == null && openFileDialog.FilterIndex == 1) || Path.GetExtension(openFileDialog.FileName) == ".msf")
                         {
                             var text = await sr.ReadToEndAsync();
                             var o = MSF.Parse(text);

@@ -1,13 +1,15 @@
 using System;
 using System.IO;
+using System.Linq;
 using IxbeNia.Models;
 using IxbeNia.Ports;
 using IxbeNia.Properties;
+using TorvoTo.InterfaceDrivers.Kvaser;
 using Xunit;
 
 namespace IxbeNia.Tests
 {
-    public class SettingsTests
+    public class ViewModelTests
     {
         [Fact]
         public void TheViewModelReadsTheSavedLink()
@@ -25,6 +27,15 @@ namespace IxbeNia.Tests
             {
                 File.Delete(Configuration.ConfigurationFileName);
             }
+        }
+
+        [Fact]
+        public void PortsListsTheCanInterfaces()
+        {
+            ViewModel viewModel = new ViewModel() { PortType = ComPortBaud.CAN };
+            GC.SuppressFinalize(viewModel);
+
+            Assert.Equal(new[] { 0, 1 }, viewModel.Ports.Select(p => ((KvaserCanInterface)p.Value).ChannelID));
         }
     }
 }
