@@ -16,15 +16,15 @@ namespace IxbeNia
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Fills the interface-type list from the ComPortBaud enum; selecting index 0 raises
-        /// SelectionChanged, which fills the port and baud lists in turn.
+        /// Fills the interface-type list from the ComPortBaud enum; selecting the ViewModel's link
+        /// type raises SelectionChanged, which fills the port and baud lists in turn.
         /// </summary>
         public MainWindow()
         {
             InitializeComponent();
             DataContext = new Models.ViewModel();
             portBaud_ComboBox.ItemsSource = GetValues<ComPortBaud>();
-            portBaud_ComboBox.SelectedIndex = 0;
+            portBaud_ComboBox.SelectedValue = ((Models.ViewModel)DataContext).PortType;
         }
 
         private void portBaud_ComboBox_SelectionChanged(object o, SelectionChangedEventArgs x)
@@ -32,7 +32,10 @@ namespace IxbeNia
             // The combo's SelectedValuePath is "Value", so SelectedValue is the enum member rather
             // than the KeyValuePair.
             ComPortBaud cpb = (ComPortBaud)(o as ComboBox).SelectedValue;
-            ((Models.ViewModel)DataContext).PortType = cpb;
+            if (((Models.ViewModel)DataContext).PortType != cpb)
+            {
+                ((Models.ViewModel)DataContext).PortType = cpb;
+            }
             switch (cpb)
             {
                 case ComPortBaud.RS232:
@@ -147,7 +150,10 @@ namespace IxbeNia
             if (baudRate_ComboBox.Items.Count > 0)
             {
                 baudRate_ComboBox.IsEnabled = true;
-                baudRate_ComboBox.SelectedIndex = 0;
+                if (baudRate_ComboBox.SelectedItem == null)
+                {
+                    baudRate_ComboBox.SelectedIndex = 0;
+                }
             }
             else
             {
