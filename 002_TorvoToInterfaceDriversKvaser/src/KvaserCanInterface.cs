@@ -20,6 +20,8 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         private CancellationTokenSource tokenSource;
 
         private CancellationToken cancelToken;
+
+        private KvaserException _listenerException;
         /// <summary>
         /// Depending on the configuration, this will either be a CanInterfaceConfig or CanFDInterfaceConfig
         /// </summary>
@@ -277,6 +279,8 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
             _log.Info("Connecting Kvaser interface: " + ToString() + " {Configuration}");
             // Connect needs Open first. Bus parameters must be set before bus-on, and the FD
             // data-phase parameters are applied only for an FD configuration.
+            if (IsConnected)
+                throw new KvaserException("Connect was called twice on the same channel!", this);
             if (rx_handle >= 0)
             {
              
@@ -294,7 +298,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 // null is false.
                 if (SystemConfiguration?.UsbThrottle >= 0)
                 {
-                    kvStat = canlibCLSNET.Canlib.canIoCtl(rx_handle, 41, 10);
+                    kvStat = canlibCLSNET.Canlib.canIoCtl(rx_handle, 41, SystemConfiguration.UsbThrottle);
                     if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                         _log.Error(String.Format("Connecting Kvaser interface: {0} Failed to claim Set USB throttle {1}", ToString(), kvStat));
                 }
@@ -330,7 +334,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
 
                 }
                 // Connect runs StartListener, then blocks until the listener has opened its own
-                // handle and gone bus-on.
+                // handle and gone bus-on, or has failed to and handed over its exception.
                 _channelNr = 0;
 
                 // Wait for the background thread to signal that the channel is ready.
@@ -338,6 +342,8 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 // With an auto-reset event, WaitOne already clears the signal; Reset keeps it
                 // cleared even if Set raced in twice.
                 _connectEvent.Reset();
+                if (_listenerException != null)
+                    throw _listenerException;
             }
             else
             {
@@ -455,8 +461,9 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canBusOn(tx_handle);
                 if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                 {
-                    // tx_handle is reset before throwing, so Disconnect and a later Connect never
-                    // see a stale value.
+                    // tx_handle is closed and reset before throwing, so Disconnect and a later
+                    // Connect never see a stale value.
+                    canlibCLSNET.Canlib.canClose(tx_handle);
                     tx_handle = -1;
                     throw new KvaserException("Failed to open TX Channel: ", kvStat, this, null);
                 }
@@ -472,6 +479,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                         // bus-off failure is attached as the inner exception rather than replacing
                         // the original error.
                         canlibCLSNET.Canlib.canStatus busOffStatus = canlibCLSNET.Canlib.canBusOff(tx_handle);
+                        canlibCLSNET.Canlib.canClose(tx_handle);
                         tx_handle = -1;
                         throw new KvaserException("Failed to claim TXACK Channel", kvStat, this,
                             (busOffStatus < canlibCLSNET.Canlib.canStatus.canOK) ? new KvaserException("Failed to take TX Channel off the bus", busOffStatus, this, null) : null);
@@ -481,8 +489,8 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 canlibCLSNET.Canlib.canIoCtl(tx_handle, 6, 1);
 
                 // Connect blocks on this event, so it must only be set after tx_handle is on the
-                // bus and configured. If one of the throws above happens first, the event is never
-                // set.
+                // bus and configured. If one of the throws above happens first, StartListener's
+                // thread sets it instead.
                 _connectEvent.Set();
                 while (!cancelToken.IsCancellationRequested)
                 {
@@ -524,24 +532,27 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                             // removed by another thread takes effect on the next frame.
                             frameReceived?.Invoke(frame);
                         }
-                        else if (!this.IgnoredReadErrors.Contains((InterfaceError)kvStat))
+                        else if (kvStat != canlibCLSNET.Canlib.canStatus.canERR_NOMSG && !this.IgnoredReadErrors.Contains((InterfaceError)kvStat))
                         {
                             ReadError?.Invoke((InterfaceError)kvStat);
                         }
                     }
                     catch (Exception exception)
                     {
-                        // Any exception from a handler or frame construction cancels the token.
-                        // That ends the loop, and the bus-off below still runs for tx_handle.
+                        // Any exception from a handler or frame construction is logged and cancels
+                        // the token. That ends the loop, and the bus-off below still runs for
+                        // tx_handle.
+                        _log.Error(exception, "Kvaser Listener Thread for channel: " + ToString() + " stopped on an exception");
                         tokenSource.Cancel();
                     }
                 }
                 // Close channels.
                 kvStat = canlibCLSNET.Canlib.canBusOff(tx_handle);
+                canlibCLSNET.Canlib.canClose(tx_handle);
                 tx_handle = -1;
                 if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                 {
-                    throw new KvaserException("Failed to taken down connection!", kvStat, this);
+                    _log.Error(String.Format("Kvaser Listener Thread for channel: {0} Failed to taken down connection! {1}", ToString(), kvStat));
                 }
             }
             else
@@ -578,8 +589,23 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         }
         public void StartListener()
         {
-            listenerThread = new Thread(Listener);
+            // A listener that fails to come up leaves its exception for the waiting Connect rather
+            // than ending the process.
+            listenerThread = new Thread(() =>
+            {
+                try
+                {
+                    Listener();
+                }
+                catch (KvaserException exception)
+                {
+                    _listenerException = exception;
+                    IsConnected = false;
+                    _connectEvent.Set();
+                }
+            });
             listenerThread.IsBackground = true;
+            _listenerException = null;
             tokenSource = new CancellationTokenSource();
             cancelToken = tokenSource.Token;
 

@@ -30,7 +30,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         {
             // A logging failure is kept in LoggerException rather than replacing the exception
             // being built.
-            try { Logger.Error("KvaserException thrown, Factory: '{factory}'"); }
+            try { Logger.Error("KvaserException thrown, Factory: '{0}'", factory); }
             catch (Exception e) { LoggerException = e; }
         }
 
