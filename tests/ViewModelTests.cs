@@ -30,6 +30,22 @@ namespace IxbeNia.Tests
         }
 
         [Fact]
+        public void SwitchingTheLinkTypeDisconnectsTheOldPort()
+        {
+            ViewModel viewModel = new ViewModel() { PortType = ComPortBaud.CAN };
+            GC.SuppressFinalize(viewModel);
+            IPort can = viewModel.Port;
+            can.Port = KvaserCanInterface.Factory.GetInterfaces().First();
+            can.Connect();
+            viewModel.DeviceConnected = true;
+
+            viewModel.PortType = ComPortBaud.RS232;
+
+            Assert.False(can.Connected);
+            Assert.False(viewModel.DeviceConnected);
+        }
+
+        [Fact]
         public void PortsListsTheCanInterfaces()
         {
             ViewModel viewModel = new ViewModel() { PortType = ComPortBaud.CAN };

@@ -86,8 +86,13 @@ namespace IxbeNia.Models
             }
             set
             {
-                // Replacing Port drops the old instance without disconnecting it or removing its
-                // event handler.
+                // The old port is disconnected and its event handler removed before it is replaced.
+                if (port != null)
+                {
+                    port.Disconnect();
+                    port.ConnectedChanged -= Port_ConnectedChanged;
+                }
+                DeviceConnected = false;
                 switch (value)
                 {
                     case ComPortBaud.RS232:
@@ -176,10 +181,12 @@ namespace IxbeNia.Models
 
         /// <summary>
         /// Runs on the finalizer thread at an unpredictable time, or not at all at process exit, so
-        /// settings may not be saved. The cast throws when Port is null.
+        /// settings may not be saved. Without a Port there is no link to save.
         /// </summary>
         ~ViewModel()
         {
+            if (Port == null)
+                return;
             Configuration config = new Configuration();
             config.BaudRate = (int)Port?.BaudRate;
             config.PortBaud = PortType;
@@ -334,6 +341,7 @@ namespace IxbeNia.Models
                     }
                     catch
                     {
+                        Port.Disconnect();
                         MessageBox.Show("No bootloaders found", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     }
                 }
@@ -350,47 +358,54 @@ namespace IxbeNia.Models
 
         private async void UploadCmd_exec()
         {
-            if (!Port.Connected)
+            try
             {
-                MessageBox.Show("Device not connected", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return;
-            }
-            if (!MSF.Loaded)
-            {
-                MessageBox.Show("No file loaded", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return;
-            }
-
-            // Variant ids are compared as unsigned 16-bit values; an id that is not numeric throws
-            // here, outside any handler.
-            if (variantCheck && Convert.ToUInt16(MSF.Variant.Id) != DeviceInfo.VariantID)
-            {
-                MessageBox.Show("UPLOAD ERROR\r\nThe VariantID for the loaded MSF file differs from the board", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-                return;
-            }
-
-            if (HwVersionCheck)
-            {
-                // Major numbers are compared only when both sides use the new format. Otherwise
-                // the text before the first dot is compared, so "3.1" and "3.4" match.
-                if (DeviceInfo.SupportsNewHwVersionFormat && MSF.SupportsNewHwVersionFormat)
+                if (!Port.Connected)
                 {
-                    if (MSF.HwVersionMajor != DeviceInfo.HwVersionMajor)
+                    MessageBox.Show("Device not connected", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    return;
+                }
+                if (!MSF.Loaded)
+                {
+                    MessageBox.Show("No file loaded", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    return;
+                }
+
+                // Variant ids are compared as unsigned 16-bit values; an id that is not numeric
+                // throws here and is shown as an error.
+                if (variantCheck && Convert.ToUInt16(MSF.Variant.Id) != DeviceInfo.VariantID)
+                {
+                    MessageBox.Show("UPLOAD ERROR\r\nThe VariantID for the loaded MSF file differs from the board", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    return;
+                }
+
+                if (HwVersionCheck)
+                {
+                    // Major numbers are compared only when both sides use the new format.
+                    // Otherwise the text before the first dot is compared, so "3.1" and "3.4"
+                    // match.
+                    if (DeviceInfo.SupportsNewHwVersionFormat && MSF.SupportsNewHwVersionFormat)
+                    {
+                        if (MSF.HwVersionMajor != DeviceInfo.HwVersionMajor)
+                        {
+                            MessageBox.Show("UPLOAD ERROR\r\nThe HwVersion for the loaded MSF file differs from the board");
+                            return;
+                        }
+                    }
+                    else if (MSF.HwVersionString.Split('.')[0] != DeviceInfo.HwVersionString.Split('.')[0])
                     {
                         MessageBox.Show("UPLOAD ERROR\r\nThe HwVersion for the loaded MSF file differs from the board");
                         return;
                     }
                 }
-                else if (MSF.HwVersionString.Split('.')[0] != DeviceInfo.HwVersionString.Split('.')[0])
-                {
-                    MessageBox.Show("UPLOAD ERROR\r\nThe HwVersion for the loaded MSF file differs from the board");
-                    return;
-                }
-            }
 
-            // The upload runs off the UI thread and is not awaited, so exceptions inside it go
-            // unobserved.
-            Task.Run(UploadFirmware);
+                // The upload runs off the UI thread; an exception inside it is shown as an error.
+                await Task.Run(UploadFirmware);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
         }
 
         /// <summary>

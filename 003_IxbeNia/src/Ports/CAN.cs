@@ -189,9 +189,9 @@ namespace IxbeNia.Ports
                 ProgressMax = msf.HEX.Count;
                 foreach(var item in msf.HEX)
                 {
-                    // The reply to each line is returned but not checked, so a device error code
-                    // does not stop the loop here; only a timeout or transport failure does.
-                    SendHexLine(item);
+                    // A device error code in the reply to a line stops the loop, as does a timeout
+                    // or transport failure.
+                    ResponseException.Check(SendHexLine(item));
                     Progress++;
                 }
                 MessageBox.Show("Firmware programmed successfully!", "Success", MessageBoxButton.OK,
@@ -244,15 +244,14 @@ namespace IxbeNia.Ports
             // A carriage return terminates every command, so the device can tell where it ends.
             command += (char)13;
 
+            // Cleared before sending, so only frames that arrive from transmission on count toward
+            // the reply.
+            receiveBuffer = string.Empty;
             foreach(var item in SplitIntoFrames(command))
             {
                 CanFrame frame = new CanFrame(0x501, item);
                 port.TransmitFrame(frame);
             }
-
-            // Cleared after sending, so only frames that arrive after transmission count toward
-            // the reply.
-            receiveBuffer = string.Empty;
 
             string result;
             // Replies containing this marker are treated as interim and skipped; the loop waits
@@ -270,6 +269,7 @@ namespace IxbeNia.Ports
         {
             line += (char)13;
 
+            receiveBuffer = string.Empty;
             foreach(var item in SplitIntoFrames(line))
             {
                 CanFrame frame = new CanFrame(0x501, item);
@@ -277,7 +277,6 @@ namespace IxbeNia.Ports
                 // default.
                 port.TransmitFrame(frame, false);
             }
-            receiveBuffer = string.Empty;
 
             return WaitForResponse();
         }
@@ -285,7 +284,7 @@ namespace IxbeNia.Ports
         /// <summary>
         /// Busy-waits until the receive buffer holds the end marker, for up to 10 s. When the timer
         /// fires it clears Enabled, the loop ends and a TimeoutException is thrown. A new timer is
-        /// made on each call and is never disposed.
+        /// made on each call and is disposed once the reply is in.
         /// </summary>
         private string WaitForResponse()
         {
@@ -302,6 +301,7 @@ namespace IxbeNia.Ports
                     var str = receiveBuffer;
                     // Cleared so the same reply cannot satisfy the next wait.
                     receiveBuffer = string.Empty;
+                    timer.Dispose();
                     return str;
                 }
             }

@@ -160,9 +160,8 @@ namespace IxbeNia.Ports
 
                 serialPort.WriteLine(Cmnds.Read.FWversion);
                 result = serialPort.ReadLine();
-                // The firmware version reply is not passed through Check, unlike the three replies
-                // before it.
                 deviceInfo.SetFirmwareVersion(result.Substring(0, result.Length - 2));
+                ResponseException.Check(result);
 
                 return deviceInfo;
             }

@@ -40,9 +40,9 @@ namespace IxbeNia.Ports
 
         /// <summary>
         /// Passes when the reply contains ":OK" anywhere. Otherwise it tries to parse the whole
-        /// reply as a StatusCode, then only its last two characters. A reply that parses as neither
-        /// throws Unknown. Codes without a case here are accepted silently. A reply shorter than
-        /// two characters throws ArgumentOutOfRangeException from Remove.
+        /// reply as a StatusCode, then only its last two characters. A reply that parses as neither,
+        /// or as a code without a case here, throws Unknown. A reply shorter than two characters
+        /// throws ArgumentOutOfRangeException from Remove.
         /// </summary>
         public static void Check(string result)
         {
@@ -70,7 +70,7 @@ namespace IxbeNia.Ports
                     case StatusCode.E7:
                         throw new ResponseException(StatusCode.E7);
                     default:
-                        return;
+                        throw new ResponseException(StatusCode.Unknown);
                 }
             }
             else
