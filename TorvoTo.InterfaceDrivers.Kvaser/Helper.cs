@@ -26,7 +26,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         /// </summary>
         public static void ResolveKvaserFlags(this CanFrame frame, int flags)
         {
-            (frame as FrameBase).IsErrorFrame = ((Flags)flags).HasFlag(Flags.ERROR_FRAME);
+            frame.IsErrorFrame = ((Flags)flags).HasFlag(Flags.ERROR_FRAME);
             frame.IsExtended = ((Flags)flags).HasFlag(Flags.EXT);
             frame.IsRemote = ((Flags)flags).HasFlag(Flags.RTR);
         }
@@ -36,7 +36,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         /// </summary>
         public static void ResolveKvaserFlags(this CanFDFrame frame, int flags)
         {
-            (frame as FrameBase).IsErrorFrame = ((Flags)flags).HasFlag(Flags.ERROR_FRAME);
+            frame.IsErrorFrame = ((Flags)flags).HasFlag(Flags.ERROR_FRAME);
             frame.IsExtended = ((Flags)flags).HasFlag(Flags.EXT);
             frame.IsErrorPassive = ((Flags)flags).HasFlag(Flags.ESI);
             frame.BitRateSwitch = ((Flags)flags).HasFlag(Flags.BRS);
@@ -44,20 +44,19 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
 
         public static int GetKvaserFlags(this CanFrame frame)
         {
-            // Bit values must match the Flags enum: 0x20 error frame, 0x04 extended, 0x01 remote.
-            return (frame.IsErrorFrame ? 0x20 : 0x00)
-                 | (frame.IsExtended ? 0x04 : 0x00)
-                 | (frame.IsRemote ? 0x01 : 0x00);
+            return (frame.IsErrorFrame ? (int)Flags.ERROR_FRAME : 0x00)
+                 | (frame.IsExtended ? (int)Flags.EXT : 0x00)
+                 | (frame.IsRemote ? (int)Flags.RTR : 0x00);
         }
 
         public static int GetKvaserFlags(this CanFDFrame frame)
         {
             // FDF (0x10000) is always set; for example an extended frame with bit-rate switch
             // gives 0x10000 | 0x20000 | 0x04 = 0x30004.
-            return 0x10000
-                 | (frame.BitRateSwitch ? 0x20000 : 0x00)
-                 | (frame.IsErrorFrame ? 0x20 : 0x00)
-                 | (frame.IsExtended ? 0x04 : 0x00);
+            return (int)Flags.FDF
+                 | (frame.BitRateSwitch ? (int)Flags.BRS : 0x00)
+                 | (frame.IsErrorFrame ? (int)Flags.ERROR_FRAME : 0x00)
+                 | (frame.IsExtended ? (int)Flags.EXT : 0x00);
         }
     }
 }

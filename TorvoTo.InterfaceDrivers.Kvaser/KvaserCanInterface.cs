@@ -13,9 +13,9 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         Thread listenerThread;
         private static readonly NLog.Logger _log = NLog.LogManager.GetCurrentClassLogger();
         public static KvaserInterfaceFactory Factory = new KvaserInterfaceFactory();
-        private int tx_handle;
+        private int listenerHandle;
 
-        private int rx_handle;
+        private int channelHandle;
 
         private CancellationTokenSource tokenSource;
 
@@ -36,7 +36,6 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
 
 
         private EventWaitHandle _writeEvent;
-        private int _channelNr;
 
         private FrameReceivedDelegate frameReceived = null;
 
@@ -137,13 +136,13 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
             set { _ignoredReadErrors = value; }
         }
 
-        private CanInterfaceConfig CanInterfaceConfig_
+        private CanInterfaceConfig CanConfig
         {
             get { return _configuration as CanInterfaceConfig; }
             set { _configuration = value; }
         }
 
-        private CanFDInterfaceConfig CanFDInterfaceConfig_
+        private CanFDInterfaceConfig CanFDConfig
         {
             get { return _configuration as CanFDInterfaceConfig; }
             set { _configuration = value; }
@@ -169,8 +168,8 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
 
         private KvaserCanInterface(string name, int index, long serialNumber)
         {
-            tx_handle = -1;
-            rx_handle = -1;
+            listenerHandle = -1;
+            channelHandle = -1;
             _writeEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
 
             // The library is initialised before any channel call made by this instance.
@@ -232,15 +231,15 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         {
             _log.Info("Opening Kvaser interface: " + ToString() + "...");
 
-            // A non-negative rx_handle means the channel is already claimed, so a second Open
+            // A non-negative channelHandle means the channel is already claimed, so a second Open
             // returns an error instead of opening another handle.
-            if (rx_handle < 0)
+            if (channelHandle < 0)
             {
                 // The channel is opened with the virtual-channel flag in every case; an FD
                 // configuration adds either the non-ISO or the ISO FD open flag, chosen by FDType.
                 // A negative return is an error status, not a handle.
-                rx_handle = canlibCLSNET.Canlib.canOpenChannel(ChannelID, (this._configuration is CanFDInterfaceConfig) ? canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL + (CanFDInterfaceConfig_.FDType == FDType.FDType_NonISO ? canlibCLSNET.Canlib.canOPEN_CAN_FD_NONISO : canlibCLSNET.Canlib.canOPEN_CAN_FD) : canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL);
-                if (rx_handle < (int)canlibCLSNET.Canlib.canStatus.canOK)
+                channelHandle = canlibCLSNET.Canlib.canOpenChannel(ChannelID, (this._configuration is CanFDInterfaceConfig) ? canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL + (CanFDConfig.FDType == FDType.FDType_NonISO ? canlibCLSNET.Canlib.canOPEN_CAN_FD_NONISO : canlibCLSNET.Canlib.canOPEN_CAN_FD) : canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL);
+                if (channelHandle < (int)canlibCLSNET.Canlib.canStatus.canOK)
                 {
                     _log.Debug("Opening Kvaser interface: " + ToString() + " Failed to claim RX Channel");
                     return InterfaceResult.ERROR_CHANNEL_CLAIM_FAILED;
@@ -248,13 +247,13 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
 
                 if (_configuration.SilentMode)
                 {
-                    canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canSetBusOutputControl(rx_handle, canlibCLSNET.Canlib.canDRIVER_SILENT);
+                    canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canSetBusOutputControl(channelHandle, canlibCLSNET.Canlib.canDRIVER_SILENT);
                     if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                     {
                         // If silent mode cannot be set, the handle is closed and reset, so the
                         // next Open starts clean.
-                        canlibCLSNET.Canlib.canClose(rx_handle);
-                        rx_handle = -1;
+                        canlibCLSNET.Canlib.canClose(channelHandle);
+                        channelHandle = -1;
                         _log.Error("Opening Kvaser interface: " + ToString() + " Failed to claim Canlib.");
                         return kvStat.ResultTranslator();
                     }
@@ -281,13 +280,13 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
             // data-phase parameters are applied only for an FD configuration.
             if (IsConnected)
                 throw new KvaserException("Connect was called twice on the same channel!", this);
-            if (rx_handle >= 0)
+            if (channelHandle >= 0)
             {
              
                 // Common bitrates are mapped to CANlib constants; any other value is passed to
                 // CANlib unchanged.
-                canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canSetBusParams(rx_handle, TranslateBaudRateToKvaserEnum((int)CanInterfaceConfig_.BaudRate),
-                                                                                            CanInterfaceConfig_.Tseg1, CanInterfaceConfig_.Tseg2, CanInterfaceConfig_.SynchronizationJumpWidth, CanInterfaceConfig_.NoSamp, 0);
+                canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canSetBusParams(channelHandle, TranslateBaudRateToKvaserEnum(CanConfig.BaudRate),
+                                                                                            CanConfig.Tseg1, CanConfig.Tseg2, CanConfig.SynchronizationJumpWidth, CanConfig.NoSamp, 0);
                 if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                 {
                     _log.Error(String.Format("Connecting Kvaser interface: {0} ERROR {1}", ToString(), kvStat));
@@ -298,22 +297,22 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 // null is false.
                 if (SystemConfiguration?.UsbThrottle >= 0)
                 {
-                    kvStat = canlibCLSNET.Canlib.canIoCtl(rx_handle, 41, SystemConfiguration.UsbThrottle);
+                    kvStat = canlibCLSNET.Canlib.canIoCtl(channelHandle, 41, SystemConfiguration.UsbThrottle);
                     if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                         _log.Error(String.Format("Connecting Kvaser interface: {0} Failed to claim Set USB throttle {1}", ToString(), kvStat));
                 }
 
                 if (this._configuration is CanFDInterfaceConfig)
                 {
-                    kvStat = canlibCLSNET.Canlib.canSetBusParamsFd(rx_handle, TranslateFdBaudRateToKvaserEnum((int)CanFDInterfaceConfig_.DataPhaseBaudRate),
-                                                                                            CanFDInterfaceConfig_.Tseg1_FD, CanFDInterfaceConfig_.Tseg2_FD, CanFDInterfaceConfig_.SynchronizationJumpWidth_FD);
+                    kvStat = canlibCLSNET.Canlib.canSetBusParamsFd(channelHandle, TranslateFdBaudRateToKvaserEnum(CanFDConfig.DataPhaseBaudRate),
+                                                                                            CanFDConfig.Tseg1_FD, CanFDConfig.Tseg2_FD, CanFDConfig.SynchronizationJumpWidth_FD);
                     if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                     {
                         _log.Error(String.Format("Connecting Kvaser interface: {0} Failed to claim Set Bus params FD {1}", ToString(), kvStat));
                         return kvStat.ResultTranslator();
                     }
                 }
-                kvStat = canlibCLSNET.Canlib.canBusOn(rx_handle);
+                kvStat = canlibCLSNET.Canlib.canBusOn(channelHandle);
                 if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                 {
                     _log.Error(String.Format("Connecting Kvaser interface: Failed to claim BusOn {0}", kvStat));
@@ -335,8 +334,6 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 }
                 // Connect runs StartListener, then blocks until the listener has opened its own
                 // handle and gone bus-on, or has failed to and handed over its exception.
-                _channelNr = 0;
-
                 // Wait for the background thread to signal that the channel is ready.
                 _connectEvent.WaitOne();
                 // With an auto-reset event, WaitOne already clears the signal; Reset keeps it
@@ -363,10 +360,10 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 _log.Error("Disconnecting Kvaser interface: {0} Cannot Disconnect Socket as it is not connected!", this);
                 return InterfaceResult.ERROR_NOT_CONNECTED;
             }
-            // The listener must stop and release tx_handle before rx_handle goes bus-off.
+            // The listener must stop and release listenerHandle before channelHandle goes bus-off.
             TerminateListener();
 
-            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canBusOff(rx_handle);
+            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canBusOff(channelHandle);
             if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
             {
                 // Unable to stop the driver
@@ -380,15 +377,15 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         public InterfaceResult Close()
         {
             _log.Info("Closing Kvaser interface: " + ToString() + " Closy" );
-            if (rx_handle < 0)
+            if (channelHandle < 0)
             {
                 _log.Error("Closing Kvaser interface: RX Channel Could not be closed as it is not open!" );
                 return InterfaceResult.ERROR_CHANNEL_NOT_CLAIMED;
             }
 
-            // rx_handle is reset to -1 only when the close succeeds, so a failed close can be
+            // channelHandle is reset to -1 only when the close succeeds, so a failed close can be
             // retried. IsOpen stays true in that case.
-            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canClose(rx_handle);
+            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canClose(channelHandle);
 
             if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
             {
@@ -397,7 +394,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
             }
             else
             {
-                rx_handle = -1;
+                channelHandle = -1;
             }
 
             IsOpen = false;
@@ -410,7 +407,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
 
             // This blocks until queued frames have been sent or WriteTimeout elapses. The failure
             // is logged and also returned.
-            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canWriteSync(rx_handle, CanInterfaceConfig_.WriteTimeout);
+            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canWriteSync(channelHandle, CanConfig.WriteTimeout);
 
             if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
             {
@@ -428,7 +425,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
         /// </summary>
         public InterfaceResult TransmitFrame(FrameBase frame, bool ignoreWriteSync = false)
         {
-            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canWrite(rx_handle, frame.Identifier, frame.Data, frame.FrameLength, 
+            canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canWrite(channelHandle, frame.Identifier, frame.Data, frame.FrameLength, 
                                                         (frame is CanFDFrame) ? Helper.GetKvaserFlags(frame as CanFDFrame) : Helper.GetKvaserFlags(frame as CanFrame));
             if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
             {
@@ -446,51 +443,51 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
 
         private void Listener()
         {
-            if (rx_handle >= 0 && IsConnected)
+            if (channelHandle >= 0 && IsConnected)
             {
                 _log.Info("Starting Kvaser Listener Thread for channel: " + ToString() + "...");
 
                 // Open one more handle to the channel for the receiving
 
-                tx_handle = canlibCLSNET.Canlib.canOpenChannel(ChannelID, (this._configuration is CanFDInterfaceConfig) ? canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL + (CanFDInterfaceConfig_.FDType == FDType.FDType_NonISO ? canlibCLSNET.Canlib.canOPEN_CAN_FD_NONISO : canlibCLSNET.Canlib.canOPEN_CAN_FD) : canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL);
-                if (tx_handle < 0)
+                listenerHandle = canlibCLSNET.Canlib.canOpenChannel(ChannelID, (this._configuration is CanFDInterfaceConfig) ? canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL + (CanFDConfig.FDType == FDType.FDType_NonISO ? canlibCLSNET.Canlib.canOPEN_CAN_FD_NONISO : canlibCLSNET.Canlib.canOPEN_CAN_FD) : canlibCLSNET.Canlib.canOPEN_ACCEPT_VIRTUAL);
+                if (listenerHandle < 0)
                 {
                     throw new KvaserException("Failed to claim Listener TX Channel!", this);
                 }
 
-                canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canBusOn(tx_handle);
+                canlibCLSNET.Canlib.canStatus kvStat = canlibCLSNET.Canlib.canBusOn(listenerHandle);
                 if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                 {
-                    // tx_handle is closed and reset before throwing, so Disconnect and a later
+                    // listenerHandle is closed and reset before throwing, so Disconnect and a later
                     // Connect never see a stale value.
-                    canlibCLSNET.Canlib.canClose(tx_handle);
-                    tx_handle = -1;
+                    canlibCLSNET.Canlib.canClose(listenerHandle);
+                    listenerHandle = -1;
                     throw new KvaserException("Failed to open TX Channel: ", kvStat, this, null);
                 }
 
                 // Setup the notification for the TX events if we want them.
 
-                if (!CanInterfaceConfig_.TxEcho)
+                if (!CanConfig.TxEcho)
                 {
-                    kvStat = canlibCLSNET.Canlib.canIoCtl(tx_handle, 32, 0);
+                    kvStat = canlibCLSNET.Canlib.canIoCtl(listenerHandle, 32, 0);
                     if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                     {
                         // If the echo setting fails, the handle is taken off the bus first. Any
                         // bus-off failure is attached as the inner exception rather than replacing
                         // the original error.
-                        canlibCLSNET.Canlib.canStatus busOffStatus = canlibCLSNET.Canlib.canBusOff(tx_handle);
-                        canlibCLSNET.Canlib.canClose(tx_handle);
-                        tx_handle = -1;
+                        canlibCLSNET.Canlib.canStatus busOffStatus = canlibCLSNET.Canlib.canBusOff(listenerHandle);
+                        canlibCLSNET.Canlib.canClose(listenerHandle);
+                        listenerHandle = -1;
                         throw new KvaserException("Failed to claim TXACK Channel", kvStat, this,
                             (busOffStatus < canlibCLSNET.Canlib.canStatus.canOK) ? new KvaserException("Failed to take TX Channel off the bus", busOffStatus, this, null) : null);
                     }
                 }
 
-                canlibCLSNET.Canlib.canIoCtl(tx_handle, 6, 1);
+                canlibCLSNET.Canlib.canIoCtl(listenerHandle, 6, 1);
 
-                // Connect blocks on this event, so it must only be set after tx_handle is on the
-                // bus and configured. If one of the throws above happens first, StartListener's
-                // thread sets it instead.
+                // Connect blocks on this event, so it must only be set after listenerHandle is on
+                // the bus and configured. If one of the throws above happens first,
+                // StartListener's thread sets it instead.
                 _connectEvent.Set();
                 while (!cancelToken.IsCancellationRequested)
                 {
@@ -506,7 +503,7 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                         // Waits at most 50 ms for a frame. This bounds how long the loop takes to
                         // notice cancellation, which TerminateListener relies on when it joins for
                         // two seconds.
-                        kvStat = canlibCLSNET.Canlib.canReadWait(tx_handle, out id, msg, out blength, out flags, out time, 50 /*ms*/);
+                        kvStat = canlibCLSNET.Canlib.canReadWait(listenerHandle, out id, msg, out blength, out flags, out time, 50 /*ms*/);
 
                         if (kvStat >= canlibCLSNET.Canlib.canStatus.canOK)
                         {
@@ -541,15 +538,15 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                     {
                         // Any exception from a handler or frame construction is logged and cancels
                         // the token. That ends the loop, and the bus-off below still runs for
-                        // tx_handle.
+                        // listenerHandle.
                         _log.Error(exception, "Kvaser Listener Thread for channel: " + ToString() + " stopped on an exception");
                         tokenSource.Cancel();
                     }
                 }
                 // Close channels.
-                kvStat = canlibCLSNET.Canlib.canBusOff(tx_handle);
-                canlibCLSNET.Canlib.canClose(tx_handle);
-                tx_handle = -1;
+                kvStat = canlibCLSNET.Canlib.canBusOff(listenerHandle);
+                canlibCLSNET.Canlib.canClose(listenerHandle);
+                listenerHandle = -1;
                 if (kvStat < canlibCLSNET.Canlib.canStatus.canOK)
                 {
                     _log.Error(String.Format("Kvaser Listener Thread for channel: {0} Failed to taken down connection! {1}", ToString(), kvStat));
@@ -560,8 +557,8 @@ namespace TorvoTo.InterfaceDrivers.Kvaser
                 // This branch runs when Listener starts without an open, connected channel. It
                 // cancels at once, so no reads are attempted.
                 tokenSource.Cancel();
-                tx_handle = -1;
-                if (rx_handle < 0)
+                listenerHandle = -1;
+                if (channelHandle < 0)
                     throw new KvaserException("Failed to open channel before calling connect!", this);
                 else if (IsConnected)
                     throw new KvaserException("Connect was called twice on the same channel!", this);
