@@ -12,7 +12,7 @@ namespace IxbeNia
     {
         #region Properties
         private MSF.Info product;
-        private MSF.Info hweVersion;
+        private MSF.Info hwVersion;
         private MSF.Info variant;
 
         private string fw1;
@@ -31,8 +31,8 @@ namespace IxbeNia
                 return 
                     !string.IsNullOrWhiteSpace(product.Id) &&
                     !string.IsNullOrWhiteSpace(product.Name) &&
-                    !string.IsNullOrWhiteSpace(hweVersion.Id) &&
-                    !string.IsNullOrWhiteSpace(hweVersion.Name) &&
+                    !string.IsNullOrWhiteSpace(hwVersion.Id) &&
+                    !string.IsNullOrWhiteSpace(hwVersion.Name) &&
                     !string.IsNullOrWhiteSpace(variant.Id) &&
                     !string.IsNullOrWhiteSpace(variant.Name) &&
                     !string.IsNullOrWhiteSpace(fw1) &&
@@ -56,10 +56,10 @@ namespace IxbeNia
 
         public Info HwVersion
         {
-            get { return this.hweVersion; }
+            get { return this.hwVersion; }
             set
             {
-                this.hweVersion = value;
+                this.hwVersion = value;
                 OnPropertyChanged("HwVersion");
             }
         }
@@ -70,11 +70,11 @@ namespace IxbeNia
         /// </summary>
         public byte HwVersionMinor // x.X
         {
-            get { return (byte)(int.Parse(this.hweVersion.Id) & 0xFF);  }
+            get { return (byte)(int.Parse(this.hwVersion.Id) & 0xFF);  }
         }
         public byte HwVersionMajor //X.x
         {
-            get { return (byte)(int.Parse(this.hweVersion.Id) >> 8);    }
+            get { return (byte)(int.Parse(this.hwVersion.Id) >> 8);    }
         }
 
         public bool SupportsNewHwVersionFormat
@@ -174,7 +174,7 @@ namespace IxbeNia
         public MSF()
         {
             this.product = new Info();
-            this.hweVersion = new Info();
+            this.hwVersion = new Info();
             this.variant = new Info();
             this.HEX = new List<string>();
         }
@@ -191,7 +191,7 @@ namespace IxbeNia
         public string GetHwVersion()
         {
             // Id 515 gives "0060203"; digits 2-3 and 5-6 hold "02" and "03".
-            return "006" + ushort.Parse(this.hweVersion.Id).ToString("X4");
+            return "006" + ushort.Parse(this.hwVersion.Id).ToString("X4");
         }
 
         public class Info : ModelBase
@@ -223,8 +223,7 @@ namespace IxbeNia
         {
             // The dropped text is decrypted first; the resulting JSON is mapped onto the public
             // properties.
-            MSF m = JsonConvert.DeserializeObject<MSF>(IxbeNia.RijndealHelper.Decrypt(data));
-            return m;
+            return JsonConvert.DeserializeObject<MSF>(RijndaelHelper.Decrypt(data));
         }
     }
 }

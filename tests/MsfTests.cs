@@ -14,7 +14,7 @@ namespace IxbeNia.Tests
         /// </summary>
         private static string Package(string json)
         {
-            using (RijndaelManaged rijndael = new RijndaelManaged { Key = Convert.FromBase64String(RijndealHelper.Key), IV = Convert.FromBase64String(RijndealHelper.IV) })
+            using (RijndaelManaged rijndael = new RijndaelManaged { Key = Convert.FromBase64String(RijndaelHelper.Key), IV = Convert.FromBase64String(RijndaelHelper.IV) })
             using (ICryptoTransform encryptor = rijndael.CreateEncryptor())
             {
                 byte[] data = Encoding.UTF8.GetBytes(json);

@@ -8,7 +8,7 @@ namespace IxbeNia
     /// An .msf package is base64 text of the UTF-8 JSON package, encrypted with Rijndael (AES) in
     /// CBC mode with PKCS7 padding under the key and IV below.
     /// </summary>
-    public static class RijndealHelper
+    public static class RijndaelHelper
     {
         public const string Key = "5sp+RTmjf/Zqukx4k9vJeY/xPmtuNftNa9n9BdpGEbQ=";
         public const string IV = "hL+r8+wIKdLLy8QBl0MP8A==";
