@@ -27,16 +27,16 @@ namespace IxbeNia
             portBaud_ComboBox.SelectedValue = ((Models.ViewModel)DataContext).PortType;
         }
 
-        private void portBaud_ComboBox_SelectionChanged(object o, SelectionChangedEventArgs x)
+        private void portBaud_ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The combo's SelectedValuePath is "Value", so SelectedValue is the enum member rather
             // than the KeyValuePair.
-            ComPortBaud cpb = (ComPortBaud)(o as ComboBox).SelectedValue;
-            if (((Models.ViewModel)DataContext).PortType != cpb)
+            ComPortBaud portType = (ComPortBaud)(sender as ComboBox).SelectedValue;
+            if (((Models.ViewModel)DataContext).PortType != portType)
             {
-                ((Models.ViewModel)DataContext).PortType = cpb;
+                ((Models.ViewModel)DataContext).PortType = portType;
             }
-            switch (cpb)
+            switch (portType)
             {
                 case ComPortBaud.RS232:
                     // Clearing the source first clears the selection, so the baud list is reset
@@ -45,14 +45,14 @@ namespace IxbeNia
                     if (SerialPort.GetPortNames().Length > 0)
                     {
                         port_ComboBox.IsEnabled = true;
-                        List<KeyValuePair<string, SerialPort>> spList = new List<KeyValuePair<string, SerialPort>>();
+                        List<KeyValuePair<string, SerialPort>> serialPorts = new List<KeyValuePair<string, SerialPort>>();
                         // Each entry gets a new, unopened SerialPort; the port name is the display
                         // key.
                         foreach (string s in SerialPort.GetPortNames())
                         {
-                            spList.Add(new KeyValuePair<string,SerialPort>(s, new SerialPort(s)));
+                            serialPorts.Add(new KeyValuePair<string,SerialPort>(s, new SerialPort(s)));
                         }
-                        port_ComboBox.ItemsSource = spList;
+                        port_ComboBox.ItemsSource = serialPorts;
                         port_ComboBox.SelectedIndex = 0;
                     }
                     else
@@ -62,17 +62,17 @@ namespace IxbeNia
                     break;
                 case ComPortBaud.CAN:
                     port_ComboBox.ItemsSource = null;
-                    List<KeyValuePair<string, KvaserCanInterface>> ifObjList = new List<KeyValuePair<string, KvaserCanInterface>>();
-                    foreach(IInterface c in KvaserCanInterface.Factory.GetInterfaces())
+                    List<KeyValuePair<string, KvaserCanInterface>> canInterfaces = new List<KeyValuePair<string, KvaserCanInterface>>();
+                    foreach(IInterface canInterface in KvaserCanInterface.Factory.GetInterfaces())
                     {
                         // Any interface that is not a KvaserCanInterface is still listed, but with
                         // a null value.
-                        ifObjList.Add(new KeyValuePair<string, KvaserCanInterface>(c.Name, c as KvaserCanInterface));
+                        canInterfaces.Add(new KeyValuePair<string, KvaserCanInterface>(canInterface.Name, canInterface as KvaserCanInterface));
                     }
-                    if (ifObjList.Count > 0)
+                    if (canInterfaces.Count > 0)
                     {
                         port_ComboBox.IsEnabled = true;
-                        port_ComboBox.ItemsSource = ifObjList;
+                        port_ComboBox.ItemsSource = canInterfaces;
                         port_ComboBox.SelectedIndex = 0;
                     }
                     else
@@ -84,11 +84,11 @@ namespace IxbeNia
         }
 
         /// <summary>
-        /// Lists a enum's literal fields as display-name/value pairs. When o is given, only fields
-        /// whose Display attribute has that ResourceType are kept, which splits one BaudRate enum
-        /// into RS232 and CAN sets.
+        /// Lists a enum's literal fields as display-name/value pairs. When resourceType is given,
+        /// only fields whose Display attribute has that ResourceType are kept, which splits one
+        /// BaudRate enum into RS232 and CAN sets.
         /// </summary>
-        private ObservableCollection<KeyValuePair<string, T>> GetValues<T>(Type o = null)
+        private ObservableCollection<KeyValuePair<string, T>> GetValues<T>(Type resourceType = null)
         {
             Type t = typeof(T);
             if(!t.IsEnum)
@@ -105,7 +105,7 @@ namespace IxbeNia
                 {
                     // With a filter type, a literal field that has no Display attribute leaves da
                     // null here and throws.
-                    if (o == null || da.ResourceType == o)
+                    if (resourceType == null || da.ResourceType == resourceType)
                     {
                         var value = fi.GetValue(null);
                         // Without a Display attribute the enum member's name is shown.
@@ -117,9 +117,9 @@ namespace IxbeNia
             return col;
         }
 
-        private void port_ComboBox_SelectionChanged(object o, SelectionChangedEventArgs x)
+        private void port_ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ComboBox port = o as ComboBox;
+            ComboBox port = sender as ComboBox;
             if(port.SelectedValue == null)
             {
                 baudRate_ComboBox.IsEnabled = false;
@@ -161,9 +161,9 @@ namespace IxbeNia
             }
         }
 
-        private void UploadFirmware_Button_Click(object o, RoutedEventArgs x)
+        private void UploadFirmware_Button_Click(object sender, RoutedEventArgs e)
         {
-            switch ((string)(o as Button).Content)
+            switch ((string)(sender as Button).Content)
             {
                 case "Upload Firmware":
                     ((Models.ViewModel)DataContext).UploadFirmwareCmd.Execute(null);
@@ -175,17 +175,17 @@ namespace IxbeNia
 
         }
 
-        private void left_Loaded(object o, RoutedEventArgs x)
+        private void left_Loaded(object sender, RoutedEventArgs e)
         {
             // Refresh re-runs the interface-type handler to enumerate ports and CAN interfaces
             // again; the event args are unused there, so null is passed.
             portBaud_ComboBox_SelectionChanged(portBaud_ComboBox, null);
         }
 
-        private void MainWindow_Drop(object o, System.Windows.DragEventArgs x)
+        private void MainWindow_Drop(object sender, DragEventArgs e)
         {
             IxbeNia.Models.ViewModel vm = (DataContext as Models.ViewModel);
-            string[] files = x.Data.GetData(DataFormats.FileDrop) as string[];
+            string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
             // Ignores drops without a ViewModel DataContext or without files; with several files,
             // only the first is loaded.
             if (vm == null || files == null || files.Length == 0)

@@ -27,7 +27,7 @@ namespace IxbeNia
             get => variantID_TextBox.Text;
         }
 
-        private void OK_Button_Click(object o, RoutedEventArgs x)
+        private void OK_Button_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
         }
