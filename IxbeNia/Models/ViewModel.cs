@@ -133,14 +133,14 @@ namespace IxbeNia.Models
                     case ComPortBaud.RS232:
                         foreach (var com in SerialPort.GetPortNames())
                         {
-                            ports.Add(new KeyValuePair<string, object>(com, new System.IO.Ports.SerialPort(com, 115200)));
+                            ports.Add(new KeyValuePair<string, object>(com, new System.IO.Ports.SerialPort(com, (int)BaudRate._115200)));
                         }
                         break;
                     case ComPortBaud.CAN:
-                        var cc = new KvaserInterfaceFactory();
-                        foreach (IInterface ifs in cc.GetInterfaces())
+                        var factory = new KvaserInterfaceFactory();
+                        foreach (IInterface canInterface in factory.GetInterfaces())
                         {
-                            ports.Add(new KeyValuePair<string, object>(ifs.Name, (KvaserCanInterface)ifs));
+                            ports.Add(new KeyValuePair<string, object>(canInterface.Name, canInterface));
                         }
                         break;
                 }
@@ -188,20 +188,20 @@ namespace IxbeNia.Models
             if (Port == null)
                 return;
             Configuration config = new Configuration();
-            config.BaudRate = (int)Port?.BaudRate;
+            config.BaudRate = (int)Port.BaudRate;
             config.PortBaud = PortType;
-            config.PortName = Port?.PortName;
+            config.PortName = Port.PortName;
 
-            ConfigurationManager.SaveConfig<Configuration>(config, "Settings.xml");
+            ConfigurationManager.SaveConfig<Configuration>(config, Configuration.ConfigurationFileName);
         }
 
         private bool LoadConfig()
         {
             // The file name is relative, so it resolves against the current working directory
             // rather than the executable folder.
-            if (File.Exists("Settings.xml"))
+            if (File.Exists(Configuration.ConfigurationFileName))
             {
-                Configuration config = ConfigurationManager.LoadConfig<Configuration>("Settings.xml");
+                Configuration config = ConfigurationManager.LoadConfig<Configuration>(Configuration.ConfigurationFileName);
 
                 // A saved type other than RS232 or CAN leaves Port as it was; if it is still null,
                 // the baud rate assignment throws.
@@ -249,8 +249,7 @@ namespace IxbeNia.Models
                         if ((path == null && openFileDialog.FilterIndex == 1) || Path.GetExtension(openFileDialog.FileName) == ".msf")
                         {
                             var text = await sr.ReadToEndAsync();
-                            var o = MSF.Parse(text);
-                            this.MSF = o;
+                            this.MSF = MSF.Parse(text);
                         }
                         else if (openFileDialog.FilterIndex == 2 || Path.GetExtension(openFileDialog.FileName) == ".hex")
                         {
