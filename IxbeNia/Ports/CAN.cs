@@ -146,9 +146,6 @@ namespace IxbeNia.Ports
         {
             var deviceInfo = new DeviceInfo();
 
-            // The buffer is cleared before each command so leftovers from an earlier reply cannot
-            // be taken for this one.
-            receiveBuffer = string.Empty;
             var response = SendCommand(Cmnds.Read.Configuration);
             // The last four characters are the status suffix of the reply; the remainder is the
             // payload. A reply shorter than four characters throws here before the status is
@@ -156,17 +153,14 @@ namespace IxbeNia.Ports
             deviceInfo.SetConfiguration(response.Substring(0, response.Length - 4));
             ResponseException.Check(response);
 
-            receiveBuffer = string.Empty;
             response = SendCommand(Cmnds.Read.SerialNumber);
             deviceInfo.SerialNumber = response.Substring(0, response.Length - 4);
             ResponseException.Check(response);
 
-            receiveBuffer = string.Empty;
             response = SendCommand(Cmnds.Read.Hardware);
             deviceInfo.SetHwVersion(response.Substring(0, response.Length - 4));
             ResponseException.Check(response);
 
-            receiveBuffer = string.Empty;
             response = SendCommand(Cmnds.Read.FWversion);
             deviceInfo.SetFirmwareVersion(response.Substring(0, response.Length - 4));
             ResponseException.Check(response);
@@ -184,7 +178,6 @@ namespace IxbeNia.Ports
             Uploading = true;
             try
             {
-                receiveBuffer = string.Empty;
                 Progress = 0;
                 ProgressMax = msf.HEX.Count;
                 foreach(var item in msf.HEX)
